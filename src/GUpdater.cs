@@ -424,9 +424,7 @@ namespace UpdateClient
 					break;
 				}
 				sendFileHash.Add ("gib.apk", gib);
-				// The key is "sub.bin" while the upload URL is "/scb.bin"; the device has to match
-				// this spelling.
-				sendFileHash.Add ("sub.bin", scb);
+				sendFileHash.Add ("scb.bin", scb);
 			}catch(NotFoundException e){
 				sendFileHash = null;
 			}
