@@ -30,6 +30,8 @@ namespace Printer
 				Console.WriteLine (context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath + " " + status);
 				context.Response.Headers.Set ("Server", args [0]);
 				context.Response.StatusCode = status;
+				// Each connection is closed after its answer: under Mono a client that exits with an idle
+				// kept-alive connection now and then aborts on the way out.
 				context.Response.KeepAlive = false;
 				context.Response.Close ();
 			}
