@@ -138,10 +138,15 @@ namespace UpdateClient
 					GUpdater gu = new GUpdater (args[0],args[2]);
 
 					// "/hash" is taken in place of the printer address and writes the manifest
-					// locally with no network access; it reports 0 even if writing fails.
+					// locally with no network access; a missing folder or file, or a failed write,
+					// leaves resultCode at -1.
 					if (args [0].Equals ("/hash")) {
-						gu.CreateHashFile();
-						resultCode = 0;
+						try {
+							gu.CreateHashFile();
+							resultCode = 0;
+						}catch(Exception e){
+							LogWrite (e.ToString());
+						}
 					} else {
 						resultCode = gu.Start();    
 					}
@@ -510,8 +515,7 @@ namespace UpdateClient
 			HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(uri);
 			request.Method = "POST";
 			long fileLength = new FileInfo(filePath).Length;
-			// The reader is never closed, so the file stays open until the process exits.
-			BinaryReader r = new BinaryReader (File.Open (filePath, FileMode.Open));
+			BinaryReader r = new BinaryReader (File.Open (filePath, FileMode.Open, FileAccess.Read));
 			byte[] buffer = new byte[4096];
 			int szRead;
 			// The declared length comes from FileInfo before reading; the loop must send exactly
@@ -522,6 +526,8 @@ namespace UpdateClient
 			while ((szRead = r.Read (buffer, 0, buffer.Length)) > 0) {
 				str.Write (buffer, 0, szRead);
 			}
+			str.Close ();
+			r.Close ();
 
 			HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 			int rc = (int)response.StatusCode;

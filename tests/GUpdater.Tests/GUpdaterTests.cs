@@ -124,12 +124,14 @@ namespace UpdateClient.Tests
 			}
 		}
 
-		[Fact]
-		public void HashWithoutUpdaterFolderStops()
+		[Theory]
+		[InlineData ("Ri2000_updater", "engine1.ctl", "engine2.ctl")]
+		[InlineData ("Ri1000_updater", "engine1.ctl")]
+		public void HashWithoutFirmwareStops(string folder, params string[] images)
 		{
-			string dir = Lay ("Ri2000_updater", "engine1.ctl", "engine2.ctl");
-			Assert.NotEqual (0, Run (dir, "/hash /m ries", out _, out string error));
-			Assert.Contains ("NotFoundException", error);
+			string dir = Lay (folder, images);
+			Assert.Equal (255, Run (dir, "/hash /m ries", out _, out string error));
+			Assert.Equal ("", error);
 			Assert.Empty (Directory.GetFiles (dir, "fwhash.json", SearchOption.AllDirectories));
 		}
 
