@@ -547,9 +547,9 @@ namespace UpdateClient
 		/// </summary>
 		private class NotFoundException : Exception
 		{
-			public NotFoundException(string path)
+			public NotFoundException(string item)
 			{
-				LogWrite (path+" Not Found");
+				LogWrite (item+" Not Found");
 			}
 		}
 
